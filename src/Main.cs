@@ -6,6 +6,8 @@ using System.Windows.Forms;
 using System.Web;
 using Fiddler;
 
+[assembly: Fiddler.RequiredVersion("2.3.0.0")]
+
 namespace FiddlerPython
 {
     public class Main : IFiddlerExtension
@@ -403,7 +405,6 @@ print(r.text)";
             else if (method == "POST")
             {
                 string requestBody = session.GetRequestBodyAsString();
-                (element.Child as UserControl1).CodeBox.Text = requestBody;
                 postMethod(url, headers, queries, requestBody);
                 return true;
             }

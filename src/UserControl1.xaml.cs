@@ -68,7 +68,7 @@ namespace FiddlerPython
             {
                 using (Py.GIL())
                 {
-                    dynamic sys = PythonEngine.ImportModule("sys");
+                    dynamic sys = Py.Import("sys");
 
                     string python_io = @"import sys
 from io import StringIO

@@ -1,0 +1,71 @@
+using System.Collections.Specialized;
+using System.Text;
+using Fiddler;
+using FiddlerPython;
+using Xunit;
+
+public class MakeScriptTests
+{
+    static HTTPRequestHeaders Headers(params string[] nameValues)
+    {
+        HTTPRequestHeaders headers = new HTTPRequestHeaders();
+        for (int i = 0; i < nameValues.Length; i += 2) headers.Add(nameValues[i], nameValues[i + 1]);
+        return headers;
+    }
+
+    // The steps SessionToCode takes before it writes the script to the editor.
+    static string Script(string method, string fullUrl, HTTPRequestHeaders headers, string body)
+    {
+        MakeScript makeScript = new MakeScript();
+        int queryIdx = fullUrl.IndexOf('?');
+        NameValueCollection queries = makeScript.parseQuery(fullUrl, queryIdx);
+        string url = queries != null ? fullUrl.Substring(0, queryIdx) : fullUrl;
+        return makeScript.CodeTemplate(method, url, headers, queries, body);
+    }
+
+    [Fact]
+    public void GetWithQuery()
+    {
+        string code = Script("GET", "http://example.test/search?q=a%20b&page=2", Headers("Host", "example.test", "Accept", "*/*"), null);
+
+        Assert.Contains("url = 'http://example.test/search'\n", code);
+        Assert.Contains("params = {\n    'q': 'a b',\n    'page': '2',\n}", code);
+        Assert.Contains("headers = {\n    'Host': 'example.test',\n    'Accept': '*/*',\n}", code);
+        Assert.Contains("s.get(", code);
+        Assert.Contains("send(url, headers, params, data, None)", code);
+    }
+
+    [Fact]
+    public void PostWithJsonBody()
+    {
+        string code = Script("POST", "http://example.test/api", Headers("Content-Type", "application/json"), "{\"name\": \"it's\", \"path\": \"C:\\\\tmp\"}");
+
+        Assert.Contains("json = json.loads('{\"name\": \"it\\'s\", \"path\": \"C:\\\\\\\\tmp\"}')", code);
+        Assert.Contains("data = {\n}", code);
+        Assert.Contains("s.post(", code);
+    }
+
+    [Fact]
+    public void OtherMethodIsNotConverted()
+    {
+        Session session = new Session("PUT", "http://example.test/item?id=1", Headers(), Encoding.UTF8.GetBytes("x"));
+
+        Assert.False(new MakeScript().SessionToCode(session));
+    }
+
+    [Fact]
+    public void IsFileNeedsBoundary()
+    {
+        MakeScript makeScript = new MakeScript();
+
+        Assert.Null(makeScript.isFile(Headers("Content-Type", "multipart/form-data")));
+        Assert.Null(makeScript.isFile(Headers("Host", "example.test")));
+        Assert.Equal("XyZ", makeScript.isFile(Headers("Content-Type", "multipart/form-data; boundary=XyZ")));
+    }
+
+    [Fact]
+    public void ControlCharacterIsEscaped()
+    {
+        Assert.Contains("'X-Tab': 'a\\x09b\\x7f'", new MakeScript().makeHeader(Headers("X-Tab", "a\tb\x7f")));
+    }
+}
