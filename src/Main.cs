@@ -122,7 +122,8 @@ namespace FiddlerPython
         }
         /// <summary>
         /// Renders the headers as a Python dict literal, one entry per line with a trailing comma,
-        /// which Python accepts.
+        /// which Python accepts. A multipart Content-Type is left out, so requests writes its own
+        /// with the boundary it uses.
         /// </summary>
         public string makeHeader(HTTPRequestHeaders headers)
         {
@@ -131,6 +132,7 @@ namespace FiddlerPython
             {
                 foreach (HTTPHeaderItem h in headers)
                 {
+                    if (h.Name == "Content-Type" && isFile(headers) != null) continue;
                     header += "\n    '" + escapePy(h.Name) + "': '" + escapePy(h.Value) + "',";
                 }
             }
@@ -159,7 +161,7 @@ namespace FiddlerPython
         }
         /// <summary>
         /// A body that looks like JSON is embedded as a json.loads call on the escaped string;
-        /// anything else, including null or empty, becomes an empty dict.
+        /// anything else, including null or empty, becomes None, so requests sends no JSON body.
         /// </summary>
         public string makeJson(string bodies)
         {
@@ -169,14 +171,14 @@ namespace FiddlerPython
                 json = "json.loads('" + escapePy(bodies) + "')";
             }
             else {
-                json += "\n}";
+                json = "None";
             }
             return json;
         }
         /// <summary>
         /// Splits a form body on &amp; and =. A pair without '=' throws on index 1 and the catch
-        /// stops the loop, keeping only the entries before it. Values stay URL-encoded, with quotes
-        /// turned into %27.
+        /// stops the loop, keeping only the entries before it. Keys and values are URL-decoded, since
+        /// requests encodes the dict again.
         /// </summary>
         public string makeData(string bodies)
         {
@@ -187,9 +189,8 @@ namespace FiddlerPython
                 foreach (string d in datas)
                 {
                     String[] keyvalue = d.Split('=');
-                    String key = keyvalue[0];
-                    String value = keyvalue[1];
-                    value = value.Replace("'", "%27");
+                    String key = HttpUtility.UrlDecode(keyvalue[0]);
+                    String value = HttpUtility.UrlDecode(keyvalue[1]);
                     data += "\n    '" + escapePy(key) + "': '" + escapePy(value) + "',";
                 }
             }
@@ -198,23 +199,16 @@ namespace FiddlerPython
             return data;
         }
         /// <summary>
-        /// Drops the part headers before the first blank line and joins the rest. Blank lines
-        /// inside the content are removed by the join.
+        /// Drops the part headers before the first blank line and the CRLF that ends the part before
+        /// the next boundary, returning the content as it was sent.
         /// </summary>
         public string parseContents(String file)
         {
-            string value = "";
             String[] spliteds = file.Split(new string[] { "\r\n\r\n" }, StringSplitOptions.None);
-            bool first = true;
-            foreach (String splited in spliteds)
+            string value = String.Join("\r\n\r\n", spliteds, 1, spliteds.Length - 1);
+            if (value.EndsWith("\r\n"))
             {
-                if (first)
-                {
-                    first = false;
-                    continue;
-                }
-                value += splited;
-
+                value = value.Substring(0, value.Length - 2);
             }
             return value;
         }
@@ -261,7 +255,7 @@ namespace FiddlerPython
                             string key = file.Split(new string[] { "name=\"" }, StringSplitOptions.None)[1];
                             key = key.Split('"')[0];
 
-                            string value = parseContents(file).Replace("'", "%27").Replace("\r\n", "");
+                            string value = parseContents(file);
                             data += "\n    '" + escapePy(key) + "': '" + escapePy(value) + "',";
                         }   
                     }

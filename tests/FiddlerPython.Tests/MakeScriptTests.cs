@@ -1,4 +1,5 @@
 using System.Collections.Specialized;
+using System.IO;
 using System.Text;
 using Fiddler;
 using FiddlerPython;
@@ -33,6 +34,7 @@ public class MakeScriptTests
         Assert.Contains("headers = {\n    'Host': 'example.test',\n    'Accept': '*/*',\n}", code);
         Assert.Contains("s.get(", code);
         Assert.Contains("send(url, headers, params, data, None)", code);
+        Assert.Contains("json = None\n", code);
     }
 
     [Fact]
@@ -43,6 +45,36 @@ public class MakeScriptTests
         Assert.Contains("json = json.loads('{\"name\": \"it\\'s\", \"path\": \"C:\\\\\\\\tmp\"}')", code);
         Assert.Contains("data = {\n}", code);
         Assert.Contains("s.post(", code);
+    }
+
+    [Fact]
+    public void PostWithFormBody()
+    {
+        string code = Script("POST", "http://example.test/form", Headers("Content-Type", "application/x-www-form-urlencoded"), "name=John+Doe&city=S%C3%A3o%20Paulo&q=it%27s");
+
+        Assert.Contains("data = {\n    'name': 'John Doe',\n    'city': 'São Paulo',\n    'q': 'it\\'s',\n}", code);
+        Assert.Contains("json = None\n", code);
+    }
+
+    [Fact]
+    public void PostWithMultipartBody()
+    {
+        string body = "--XyZ\r\nContent-Disposition: form-data; name=\"note\"\r\n\r\nit's mine\r\n"
+            + "--XyZ\r\nContent-Disposition: form-data; name=\"upload\"; filename=\"a.txt\"\r\nContent-Type: text/plain\r\n\r\n"
+            + "line one\r\n\r\nline three\r\n--XyZ--\r\n";
+        string code = Script("POST", "http://example.test/upload", Headers("Host", "example.test", "Content-Type", "multipart/form-data; boundary=XyZ"), body);
+
+        Assert.Equal("line one\r\n\r\nline three", File.ReadAllText("temp"));
+        Assert.Contains("files = {'upload': ('a.txt', file)}", code);
+        Assert.Contains("data = {\n    'note': 'it\\'s mine',\n}", code);
+        Assert.Contains("headers = {\n    'Host': 'example.test',\n}", code);
+        Assert.Contains("send(url, headers, params, data, files)", code);
+    }
+
+    [Fact]
+    public void FormDataStopsAtPairWithoutEquals()
+    {
+        Assert.Equal("{\n    'a': '1',\n}", new MakeScript().makeData("a=1&flag&b=2"));
     }
 
     [Fact]
