@@ -118,14 +118,16 @@ sys.stderr.flush()
         }
         /// <summary>
         /// Points the engine at the given install and prepends it to the process PATH so the Python
-        /// DLL can be found. It always returns true, so the "Invalid Path" message never appears.
+        /// DLL can be found. It returns false, changing nothing, when the folder does not exist
+        /// once %userprofile% and other variables are expanded.
         /// It must run before PythonEngine.Initialize to have any effect.
         /// </summary>
         private bool addPythonPath(string pythonPath)
         {
-            DirectoryInfo di = new DirectoryInfo(pythonPath);
-
             string pythonHome = Environment.ExpandEnvironmentVariables(pythonPath);
+            DirectoryInfo di = new DirectoryInfo(pythonHome);
+            if (!di.Exists) return false;
+
             AddEnvPath(pythonHome);
             PythonEngine.PythonHome = pythonHome;
             PythonEngine.PythonPath = string.Join(Path.PathSeparator.ToString(), new string[]
