@@ -32,12 +32,7 @@ namespace Fiddler
     {
         readonly List<HTTPHeaderItem> items = new List<HTTPHeaderItem>();
 
-        public HTTPHeaderItem Add(string name, string value)
-        {
-            HTTPHeaderItem item = new HTTPHeaderItem { Name = name, Value = value };
-            items.Add(item);
-            return item;
-        }
+        public void Add(string name, string value) => items.Add(new HTTPHeaderItem { Name = name, Value = value });
         public IEnumerator<HTTPHeaderItem> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -67,7 +62,6 @@ namespace Fiddler
 
         public Viewer()
         {
-            Text = "Fiddler stand-in";
             Width = 1000;
             Height = 700;
             // The fill control is added first, so it is laid out last and takes the space left.
