@@ -142,7 +142,8 @@ namespace FiddlerPython
         }
         /// <summary>
         /// A null collection throws on enumeration and the catch leaves an empty dict, so a URL
-        /// without a query still yields valid code.
+        /// without a query still yields valid code. A name given several times gets the list of its
+        /// values, which requests sends as repeated parameters.
         /// </summary>
         public string makeParam(NameValueCollection queries)
         {
@@ -151,8 +152,9 @@ namespace FiddlerPython
             {
                 foreach (string q in queries)
                 {
-                    string v = queries.Get(q);
-                    param += "\n    '" + escapePy(q) + "': '" + escapePy(v) + "',";
+                    string[] values = Array.ConvertAll(queries.GetValues(q), escapePy);
+                    string v = values.Length > 1 ? "['" + String.Join("', '", values) + "']" : "'" + values[0] + "'";
+                    param += "\n    '" + escapePy(q) + "': " + v + ",";
                 }
             }
             catch { }
