@@ -178,9 +178,9 @@ namespace FiddlerPython
             return json;
         }
         /// <summary>
-        /// Splits a form body on &amp; and =. A pair without '=' throws on index 1 and the catch
-        /// stops the loop, keeping only the entries before it. Keys and values are URL-decoded, since
-        /// requests encodes the dict again.
+        /// Splits a form body on &amp; and =. A pair without '=' is skipped, so a body that is not a
+        /// form leaves an empty dict. Keys and values are URL-decoded, since requests encodes the
+        /// dict again.
         /// </summary>
         public string makeData(string bodies)
         {
@@ -191,6 +191,7 @@ namespace FiddlerPython
                 foreach (string d in datas)
                 {
                     String[] keyvalue = d.Split('=');
+                    if (keyvalue.Length < 2) continue;
                     String key = HttpUtility.UrlDecode(keyvalue[0]);
                     String value = HttpUtility.UrlDecode(keyvalue[1]);
                     data += "\n    '" + escapePy(key) + "': '" + escapePy(value) + "',";

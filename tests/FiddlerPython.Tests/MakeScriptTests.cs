@@ -72,9 +72,9 @@ public class MakeScriptTests
     }
 
     [Fact]
-    public void FormDataStopsAtPairWithoutEquals()
+    public void FormDataSkipsPairWithoutEquals()
     {
-        Assert.Equal("{\n    'a': '1',\n}", new MakeScript().makeData("a=1&flag&b=2"));
+        Assert.Equal("{\n    'a': '1',\n    'b': '2',\n}", new MakeScript().makeData("a=1&flag&b=2"));
     }
 
     [Fact]
