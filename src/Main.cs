@@ -61,6 +61,7 @@ namespace FiddlerPython
     class MakeScript
     {
         System.Windows.Forms.Integration.ElementHost element;
+        static readonly Encoding latin1 = Encoding.GetEncoding("ISO-8859-1");
         public MakeScript() { }
         public MakeScript(System.Windows.Forms.Integration.ElementHost element)
         {
@@ -216,8 +217,9 @@ namespace FiddlerPython
             return value;
         }
         /// <summary>
-        /// Parses a multipart body split on "--" plus the boundary. File parts write their content
-        /// to "temp", which the generated script opens; other parts become dict entries. When
+        /// Parses a multipart body, read one char per byte (ISO-8859-1), split on "--" plus the
+        /// boundary. File parts write their bytes unchanged to "temp", which the generated script
+        /// opens; other parts are decoded as UTF-8 and become dict entries. When
         /// several file parts exist, only the last one's names are kept and it alone overwrites
         /// "temp". Returns null when there is no boundary.
         /// </summary>
@@ -238,8 +240,9 @@ namespace FiddlerPython
                     // The closing "--" chunk has no name attribute, so its index throws and the
                     // catch ends the loop; it is the last chunk, so no parts are lost.
                     string[] splitData = bodies.Split(new string[] { seperator }, StringSplitOptions.None);
-                    foreach(string file in splitData)
+                    foreach(string part in splitData)
                     {
+                        string file = Encoding.UTF8.GetString(latin1.GetBytes(part));
                         if(file == "")
                         {
                             continue;
@@ -250,8 +253,8 @@ namespace FiddlerPython
                             fileName = fileName.Split('"')[0];
                             realName = file.Split(new string[] { "filename=\"" }, StringSplitOptions.None)[1];
                             realName = realName.Split('"')[0];
-                            contents = parseContents(file);
-                            File.WriteAllText("temp", contents); 
+                            contents = parseContents(part);
+                            File.WriteAllText("temp", contents, latin1);
                         }
                         else
                         {
@@ -401,7 +404,7 @@ print(r.text)";
             }
             else if (method == "POST")
             {
-                string requestBody = session.GetRequestBodyAsString();
+                string requestBody = isFile(headers) != null ? latin1.GetString(session.requestBodyBytes) : session.GetRequestBodyAsString();
                 postMethod(url, headers, queries, requestBody);
                 return true;
             }

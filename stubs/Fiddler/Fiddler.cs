@@ -39,7 +39,7 @@ namespace Fiddler
 
     public class Session
     {
-        readonly byte[] requestBodyBytes;
+        public byte[] requestBodyBytes;
 
         public Session(string method, string fullUrl, HTTPRequestHeaders headers, byte[] requestBodyBytes)
         {

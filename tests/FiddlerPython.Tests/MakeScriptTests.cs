@@ -1,5 +1,6 @@
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Fiddler;
 using FiddlerPython;
@@ -59,14 +60,16 @@ public class MakeScriptTests
     [Fact]
     public void PostWithMultipartBody()
     {
-        string body = "--XyZ\r\nContent-Disposition: form-data; name=\"note\"\r\n\r\nit's mine\r\n"
-            + "--XyZ\r\nContent-Disposition: form-data; name=\"upload\"; filename=\"a.txt\"\r\nContent-Type: text/plain\r\n\r\n"
-            + "line one\r\n\r\nline three\r\n--XyZ--\r\n";
-        string code = Script("POST", "http://example.test/upload", Headers("Host", "example.test", "Content-Type", "multipart/form-data; boundary=XyZ"), body);
+        byte[] content = { (byte)'a', 0x0d, 0x0a, 0x0d, 0x0a, 0xff, 0x00, 0xc3, 0x28 };
+        byte[] bytes = Encoding.UTF8.GetBytes("--XyZ\r\nContent-Disposition: form-data; name=\"note\"\r\n\r\nit's São\r\n"
+            + "--XyZ\r\nContent-Disposition: form-data; name=\"upload\"; filename=\"a.txt\"\r\nContent-Type: text/plain\r\n\r\n")
+            .Concat(content).Concat(Encoding.UTF8.GetBytes("\r\n--XyZ--\r\n")).ToArray();
+        // SessionToCode reads a multipart body one char per byte.
+        string code = Script("POST", "http://example.test/upload", Headers("Host", "example.test", "Content-Type", "multipart/form-data; boundary=XyZ"), Encoding.Latin1.GetString(bytes));
 
-        Assert.Equal("line one\r\n\r\nline three", File.ReadAllText("temp"));
+        Assert.Equal(content, File.ReadAllBytes("temp"));
         Assert.Contains("files = {'upload': ('a.txt', file)}", code);
-        Assert.Contains("data = {\n    'note': 'it\\'s mine',\n}", code);
+        Assert.Contains("data = {\n    'note': 'it\\'s São',\n}", code);
         Assert.Contains("headers = {\n    'Host': 'example.test',\n}", code);
         Assert.Contains("send(url, headers, params, data, files)", code);
     }
