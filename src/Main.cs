@@ -103,7 +103,7 @@ namespace FiddlerPython
         /// boundary, the index throws and the catch turns it into null, the same as having no
         /// Content-Type at all.
         /// </summary>
-        public string isFile(HTTPRequestHeaders headers)
+        public string getBoundary(HTTPRequestHeaders headers)
         {
             try
             {
@@ -111,8 +111,7 @@ namespace FiddlerPython
                 {
                     if (header.Name == "Content-Type")
                     {
-                        String from = "boundary=";
-                        String[] splitData = header.Value.Split(new string[] { from }, StringSplitOptions.None);
+                        String[] splitData = header.Value.Split(new string[] { "boundary=" }, StringSplitOptions.None);
                         return splitData[1];
                     }
                 }
@@ -133,7 +132,7 @@ namespace FiddlerPython
             {
                 foreach (HTTPHeaderItem h in headers)
                 {
-                    if (h.Name == "Content-Type" && isFile(headers) != null) continue;
+                    if (h.Name == "Content-Type" && getBoundary(headers) != null) continue;
                     header += "\n    '" + escapePy(h.Name) + "': '" + escapePy(h.Value) + "',";
                 }
             }
@@ -225,7 +224,7 @@ namespace FiddlerPython
         /// </summary>
         public NameValueCollection makeFile(HTTPRequestHeaders headers, string bodies)
         {
-            string seperator = isFile(headers);
+            string seperator = getBoundary(headers);
 
             string fileName = "";
             string realName = "";
@@ -404,7 +403,7 @@ print(r.text)";
             }
             else if (method == "POST")
             {
-                string requestBody = isFile(headers) != null ? latin1.GetString(session.requestBodyBytes) : session.GetRequestBodyAsString();
+                string requestBody = getBoundary(headers) != null ? latin1.GetString(session.requestBodyBytes) : session.GetRequestBodyAsString();
                 postMethod(url, headers, queries, requestBody);
                 return true;
             }

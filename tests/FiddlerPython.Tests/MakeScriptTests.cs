@@ -89,13 +89,13 @@ public class MakeScriptTests
     }
 
     [Fact]
-    public void IsFileNeedsBoundary()
+    public void GetBoundaryReadsContentType()
     {
         MakeScript makeScript = new MakeScript();
 
-        Assert.Null(makeScript.isFile(Headers("Content-Type", "multipart/form-data")));
-        Assert.Null(makeScript.isFile(Headers("Host", "example.test")));
-        Assert.Equal("XyZ", makeScript.isFile(Headers("Content-Type", "multipart/form-data; boundary=XyZ")));
+        Assert.Null(makeScript.getBoundary(Headers("Content-Type", "multipart/form-data")));
+        Assert.Null(makeScript.getBoundary(Headers("Host", "example.test")));
+        Assert.Equal("XyZ", makeScript.getBoundary(Headers("Content-Type", "multipart/form-data; boundary=XyZ")));
     }
 
     [Fact]
