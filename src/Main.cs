@@ -50,7 +50,6 @@ namespace FiddlerPython
         }
         public void OnBeforeUnload()
         {
-            return;
         }
     }
 
@@ -167,7 +166,7 @@ namespace FiddlerPython
         /// </summary>
         public string makeJson(string bodies)
         {
-            string json = "{";
+            string json;
             if (bodies != null && bodies != "" && isJSON(bodies))
             {
                 json = "json.loads('" + escapePy(bodies) + "')";
@@ -283,7 +282,7 @@ namespace FiddlerPython
         /// The generated send passes data, json and files together, so a body is sent both as form
         /// data and as JSON where both are filled.
         /// </summary>
-        public String CodeTemplate(String method, String url, HTTPRequestHeaders headers, System.Collections.Specialized.NameValueCollection queries, String bodies)
+        public String CodeTemplate(String method, String url, HTTPRequestHeaders headers, NameValueCollection queries, String bodies)
         {
             String header = makeHeader(headers);
             String param = makeParam(queries);
