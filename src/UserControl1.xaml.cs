@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -52,7 +50,7 @@ namespace FiddlerPython
                 int selLen = CodeBox.SelectionLength;
                 CodeBox.Text = CodeBox.Text.Substring(0, prevPos) +
                                "    " + CodeBox.Text.Substring(prevPos + selLen);
-                CodeBox.SelectionStart = prevPos + 4; ;
+                CodeBox.SelectionStart = prevPos + 4;
                 CodeBox.SelectionLength = 0;
             }
         }
@@ -80,21 +78,15 @@ sys.stderr.flush()
 
                     PythonEngine.RunSimpleString(python_io);
 
-                    string temp = CodeBox.Text;
-                    dynamic some = PythonEngine.RunSimpleString(temp);
-                    
+                    int result = PythonEngine.RunSimpleString(CodeBox.Text);
 
-                    if (some != -1)
+                    if (result != -1)
                     {
-                        dynamic sys_out = sys.stdout.getvalue();
-                        String message = sys_out.ToString();
-                        CodeResBox.Text = message;
+                        CodeResBox.Text = sys.stdout.getvalue().ToString();
                     }
                     else
                     {
-                        dynamic sys_err = sys.stderr.getvalue();
-                        String message = sys_err.ToString();
-                        CodeResBox.Text = message;
+                        CodeResBox.Text = sys.stderr.getvalue().ToString();
                     }
                 }
             }
