@@ -39,7 +39,7 @@ namespace Fiddler
 
     public class Session
     {
-        public byte[] requestBodyBytes;
+        public readonly byte[] requestBodyBytes;
 
         public Session(string method, string fullUrl, HTTPRequestHeaders headers, byte[] requestBodyBytes)
         {
